@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using Microsoft.Phone.Shell;
 using ImageDownloaderSettings;
+using Settings = ImageDownloaderSettings;
 
 namespace ImageDownloader
 {

@@ -5,10 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
 
 using Microsoft.Phone.BackgroundTransfer;
 
@@ -19,7 +15,7 @@ using Microsoft.Xna.Framework.Media;
 using ImageDownloaderSettings;
 using ImageTools.IO.Jpeg;
 using System.Threading;
-using ImageDownloaderSettings.Storage;
+using static ImageDownloaderSettings.Storage;
 
 namespace ImageDownloader
 {

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using System.Runtime.Serialization;
 using System.IO.IsolatedStorage;
 namespace ImageDownloaderSettings
@@ -14,6 +12,8 @@ namespace ImageDownloaderSettings
     [DataContract]
     public class SettingsData
     {
+        public enum SaveTargets { EnumSavedPictures = 0, EnumCameraRoll = 1 }
+
         /// <summary>
         /// Each backing field starts from a public static Default field. These are mutable and not
         /// serialized, so changing one affects only instances created after the change.
