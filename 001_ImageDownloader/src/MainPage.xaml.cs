@@ -167,11 +167,11 @@ namespace ImageDownloader
                 case 4:
                     return "Mozilla/4.0 (Windows; MSIE 6.0; Windows NT 6.0)";
                 case 5:
-                    return "Google Chrome: Mozilla/5.0 (Windows; U; Windows NT 6.1; en-US) AppleWebKit/533.4 (KHTML, like Gecko) Chrome/5.0.375.99 Safari/533.4";
+                    return "Mozilla/5.0 (Windows; U; Windows NT 6.1; en-US) AppleWebKit/533.4 (KHTML, like Gecko) Chrome/5.0.375.99 Safari/533.4";
                 case 6:
-                    return "Mozilla Firefox: Mozilla/5.0 (Windows; U; Windows NT 6.1; rv:1.9.2.6) Gecko/20100625 Firefox/3.6.6";
+                    return "Mozilla/5.0 (Windows; U; Windows NT 6.1; rv:1.9.2.6) Gecko/20100625 Firefox/3.6.6";
                 case 7:
-                    return "Opera: Opera/9.80 (Windows NT 6.1; U; en) Presto/2.2.15 Version/10.00";
+                    return "Opera/9.80 (Windows NT 6.1; U; en) Presto/2.2.15 Version/10.00";
             }
         }
 
