@@ -63,6 +63,7 @@ namespace StandIn
                         if (answer == null)
                             throw new InvalidOperationException("No message box is open.");
                         answer.Result = command == "ok" ? MessageBoxResult.OK : MessageBoxResult.Cancel;
+                        Screen.Message = null;
                         answer.Given.Set();
                         Settle();
                         return true;
@@ -161,12 +162,9 @@ namespace StandIn
 
         private void Settle()
         {
-            var idle = new ManualResetEventSlim();
-            Deployment.Current.Dispatcher.WhenIdle(idle.Set);
             DateTime until = DateTime.Now.AddSeconds(30);
-            while (!idle.Wait(20) && Screen.Message == null && DateTime.Now < until)
-            {
-            }
+            while (!Deployment.Current.Dispatcher.Idle && Screen.Message == null && DateTime.Now < until)
+                Thread.Sleep(10);
         }
 
         private void End()

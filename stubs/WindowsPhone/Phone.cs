@@ -151,7 +151,7 @@ namespace Microsoft.Phone.Controls
 
         internal override string Describe()
         {
-            return position < 0 ? "blank" : Source == null ? "page from a string" : Source.OriginalString;
+            return position < 0 ? "blank" : Source == null ? "page from a string" : Source.AbsoluteUri;
         }
     }
 }

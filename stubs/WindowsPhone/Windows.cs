@@ -228,7 +228,6 @@ namespace System.Windows
                 + (button == MessageBoxButton.OK ? "[ok]" : "[ok] [cancel]"));
             Screen.Message = answer;
             answer.Given.Wait();
-            Screen.Message = null;
             return answer.Result;
         }
     }
@@ -244,6 +243,7 @@ namespace System.Windows.Threading
         private readonly System.Collections.Concurrent.BlockingCollection<Action> queue =
             new System.Collections.Concurrent.BlockingCollection<Action>();
         private readonly Thread thread;
+        private int pending;
 
         internal Dispatcher()
         {
@@ -263,6 +263,7 @@ namespace System.Windows.Threading
                 {
                     Screen.Print("Unhandled exception: " + e);
                 }
+                Interlocked.Decrement(ref pending);
             }
         }
 
@@ -275,6 +276,7 @@ namespace System.Windows.Threading
         {
             try
             {
+                Interlocked.Increment(ref pending);
                 queue.Add(action);
             }
             catch (InvalidOperationException)
@@ -284,17 +286,11 @@ namespace System.Windows.Threading
         }
 
         /// <summary>
-        /// Runs the action once the queue is empty, after the work queued before and meanwhile.
+        /// True when no queued work is waiting or running.
         /// </summary>
-        internal void WhenIdle(Action action)
+        internal bool Idle
         {
-            BeginInvoke(() =>
-            {
-                if (queue.Count == 0)
-                    action();
-                else
-                    WhenIdle(action);
-            });
+            get { return pending == 0; }
         }
 
         internal void Shutdown()
