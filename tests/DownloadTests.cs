@@ -73,6 +73,11 @@ namespace ImageDownloader.Tests
                 Assert.True(Done(phone));
                 Assert.DoesNotContain(HTMLParser.Instance.Images, url => url.EndsWith("late.jpg"));
                 Assert.Empty(Album("Saved Pictures"));
+
+                // After a stop, the next scan still offers its list for confirmation.
+                phone.Run("tap Settings", "check Confirm", "back", "tap Download", "ok");
+                TestPhone.WaitFor(() => Screen.Message != null && Screen.Message.Text.Contains("late.jpg"));
+                phone.Run("cancel");
             }
         }
 

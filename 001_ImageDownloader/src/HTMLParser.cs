@@ -637,13 +637,14 @@ namespace ImageDownloader
 
         /// <summary>
         /// Stops a running scan and waits for it to finish. The confirm delegate is swapped for one
-        /// that returns false, so the finishing scan shows no download prompt. The original confirm
-        /// delegate stays replaced until SetDelegates is called again.
+        /// that returns false, so the finishing scan shows no download prompt, and is put back
+        /// once the scan has finished.
         /// </summary>
         public void Abort()
         {
             if (IsScanning)
             {
+                Confirm confirm = ConfirmDelegate;
                 ConfirmDelegate = new Confirm(EmptyConfirmDelegate);
                 make_stop = true;
                 // This waits for ScanURL's finally block, which runs only after the worker thread
@@ -651,6 +652,7 @@ namespace ImageDownloader
                 scanFinished.WaitOne();
                 if (readURLsThread != null)
                     readURLsThread.Join();
+                ConfirmDelegate = confirm;
             }
             UpdateStatusDelegate(string.Empty);
             IsScanning = false;
