@@ -82,6 +82,31 @@ namespace ImageDownloader.Tests
         }
 
         [Fact]
+        public void PendingAndRunningTransfersGoOnAfterARestart()
+        {
+            string links = string.Empty;
+            for (int i = 0; i < 3; i++)
+            {
+                site.Add("/p/" + i + ".jpg", "image/jpeg", TestImages.Jpeg(400, 400), 200, 1000);
+                links += "<a href=\"" + i + ".jpg\">" + i + "</a>";
+            }
+            site.Page("/p/index.html", links);
+            using (var phone = new TestPhone())
+            {
+                phone.Run("tap Settings", "select Concurrency 0", "uncheck Confirm", "back");
+                Download(phone, "p/index.html", false);
+                TestPhone.WaitFor(() => Text(phone, "PendingDownloadsCount") == "2" && !HTMLParser.Instance.IsScanning);
+                Assert.Empty(Album("Saved Pictures"));
+                phone.Run("back");
+            }
+            using (var phone = new TestPhone(keepFiles: true))
+            {
+                TestPhone.WaitFor(() => Album("Saved Pictures").Length == 3 && Done(phone));
+                Assert.Equal(new[] { "0.jpg", "1.jpg", "2.jpg" }, Album("Saved Pictures"));
+            }
+        }
+
+        [Fact]
         public void ImageAnsweredNotFoundIsDropped()
         {
             site.Page("/n/index.html", "<a href=\"gone.jpg\">gone</a>");
