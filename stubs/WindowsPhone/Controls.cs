@@ -18,15 +18,8 @@ namespace System.Windows.Controls
 
     public class Control : FrameworkElement
     {
-        private bool isEnabled = true;
-
         public Brush Background { get; set; }
-
-        public bool IsEnabled
-        {
-            get { return isEnabled; }
-            set { isEnabled = value; }
-        }
+        public bool IsEnabled { get; set; } = true;
 
         internal string Flags()
         {
