@@ -45,9 +45,8 @@ namespace Microsoft.Phone.BackgroundTransfer
         /// <summary>On the UI thread, which reads the handlers when it runs.</summary>
         internal void Raise(bool status)
         {
-            Action a = () => (status ? TransferStatusChanged : TransferProgressChanged)?.Invoke(this, new BackgroundTransferEventArgs(this));
-            var d = Deployment.Current?.Dispatcher;
-            (d == null ? a : () => d.BeginInvoke(a))();
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+                (status ? TransferStatusChanged : TransferProgressChanged)?.Invoke(this, new BackgroundTransferEventArgs(this)));
         }
     }
 
