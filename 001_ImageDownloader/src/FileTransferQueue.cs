@@ -143,8 +143,8 @@ namespace ImageDownloader
         
         private void Initialize()
         {
-            // Lock order used throughout: pending, then viewModel, then active transfers. Clear
-            // and ProcessTransfer follow the same order.
+            // Lock order used throughout: pending first, then viewModel and active transfers.
+            // Clear and ProcessTransfer take the pending lock first too.
             lock (pendingTransferRequestsLock)
             {
                 if (!initialized)
@@ -297,9 +297,7 @@ namespace ImageDownloader
                 try
                 {
                     Uri uri = new Uri(url);
-                    // This locks the dictionary object itself, not viewModelLock, so it does not
-                    // exclude the other view-model writers.
-                    lock (viewModel)
+                    lock (viewModelLock)
                     {
                         pendingTransferRequests.Enqueue(uri);
                         PendingUpdateDelegate(pendingTransferRequests.Count);
@@ -343,9 +341,15 @@ namespace ImageDownloader
                 }
                 catch (Exception)
                 {
-                    // The slot is released, but no further pending transfer is started from here.
+                    // The refused request is disposed, and its slot goes to the next pending
+                    // transfer.
+                    transfer.Dispose();
                     Interlocked.Decrement(ref activeRequests);
                     ActivesUpdateDelegate(activeRequests);
+                    lock (pendingTransferRequestsLock)
+                    {
+                        PossiblyStartPendingTransfers();
+                    }
                     MainPage.Invoke(() =>
                     {
                         lock (viewModelLock)
@@ -571,6 +575,9 @@ namespace ImageDownloader
         private Picture DecodeAndSaveImage(string filename, Stream img, MediaLibrary lib, ImageTools.IO.IImageDecoder decoder)
         {
             Picture pic = null;
+            // The temp file is in the store root with the same base name, so "a.png" becomes
+            // "a.jpg". Two conversions with the same base name at once would share it.
+            string temp_filename = string.Format("{0}.{1}", Path.GetFileNameWithoutExtension(filename), "jpg");
             try
             {
                 ExtendedImage imageToConvert = new ExtendedImage();
@@ -579,9 +586,6 @@ namespace ImageDownloader
 
                 JpegEncoder encoder = new JpegEncoder();
                 encoder.Quality = 100;
-                // The temp file is in the store root with the same base name, so "a.png" becomes
-                // "a.jpg". Two conversions with the same base name at once would share it.
-                string temp_filename = string.Format("{0}.{1}", Path.GetFileNameWithoutExtension(filename), "jpg");
                 using (Stream temp_stream = IsoStore.CreateFile(temp_filename))
                 {
                     encoder.Encode(imageToConvert, temp_stream);
@@ -600,6 +604,9 @@ namespace ImageDownloader
             }
             catch (Exception)
             {
+                // A failed encode or save leaves the temp file behind.
+                if (IsoStore.FileExists(temp_filename))
+                    IsoStore.DeleteFile(temp_filename);
             }
             return pic;
         }
@@ -629,7 +636,9 @@ namespace ImageDownloader
                             // Decoding and saving are slow, so they run off the event thread.
                             ThreadPool.QueueUserWorkItem(new WaitCallback(MoveFileToMediaLibraryThread), args);
                         }
-                        // Remove the transfer request, and dispose it.
+                        // Remove the transfer request, and dispose it. The pending lock is taken first,
+                        // in the order that Initialize and Clear use.
+                        lock (pendingTransferRequestsLock)
                         lock (activeTransfersLock)
                         {
                             // Re-found by id. A second Completed event, or Clear, leaves nothing
@@ -647,13 +656,7 @@ namespace ImageDownloader
                                 {
                                     removeItemFormModel(uri);
                                 }
-                                // Taking this lock here breaks the lock order used by Initialize
-                                // and Clear, which take the pending lock before the
-                                // active-transfers lock.
-                                lock (pendingTransferRequestsLock)
-                                {
-                                    PossiblyStartPendingTransfers();
-                                }
+                                PossiblyStartPendingTransfers();
                             }
                         }
                     }
@@ -666,9 +669,7 @@ namespace ImageDownloader
                 case TransferStatus.WaitingForExternalPower:
                 case TransferStatus.WaitingForExternalPowerDueToBatterySaverMode:
                 case TransferStatus.WaitingForNonVoiceBlockingNetwork:
-                    // This locks viewModel, not viewModelLock, unlike the other callers of
-                    // updateDownloading.
-                    lock (viewModel)
+                    lock (viewModelLock)
                     {
                         updateDownloading(transfer);
                     }

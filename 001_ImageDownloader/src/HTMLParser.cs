@@ -52,6 +52,12 @@ namespace ImageDownloader
         public AutoResetEvent scanFinished = new AutoResetEvent(false);
 
         private volatile bool make_stop;
+        /// <summary>
+        /// A page request with no answer after RequestTimeout milliseconds (HttpWebRequest's default
+        /// timeout) is aborted; while it waits, a stop is looked for every StopCheckInterval.
+        /// </summary>
+        private const int RequestTimeout = 100000;
+        private const int StopCheckInterval = 100;
         static object syncRoot = new Object();
 
         /// <summary>
@@ -94,6 +100,9 @@ namespace ImageDownloader
             try
             {
                 Abort();
+                // A scan that ended with no Abort waiting left the event set; it is cleared so a
+                // stop of this scan waits for this scan to end.
+                scanFinished.Reset();
                 EnqueueUrlsLater = later;
                 IsScanning = true;
                 URLsFollowed.Clear();
@@ -241,7 +250,7 @@ namespace ImageDownloader
                                 // Type is decided from the response content type here, not from
                                 // the extension. The query and fragment are stripped from the
                                 // final response address before storing it.
-                                if ((response.ContentType.StartsWith("image/jpeg") && p.AddJpeg) || (response.ContentType.StartsWith("image/pjeg") && p.AddJpeg) ||
+                                if ((response.ContentType.StartsWith("image/jpeg") && p.AddJpeg) || (response.ContentType.StartsWith("image/pjpeg") && p.AddJpeg) ||
                                         (response.ContentType.StartsWith("image/jpg") && p.AddJpeg) || (response.ContentType.StartsWith("image/png") && p.AddPng) ||
                                         (response.ContentType.StartsWith("image/gif") && p.AddGif) || (response.ContentType.StartsWith("image/bmp") && p.AddBmp) ||
                                         (response.ContentType.StartsWith("image/x-windows-bmp") && p.AddBmp))
@@ -278,7 +287,14 @@ namespace ImageDownloader
                     }
                 }
             }
-            catch (WebException) { }
+            catch (WebException e)
+            {
+                // An error status such as 404 comes with a response that holds its connection
+                // until it is closed.
+                if (e.Response != null)
+                    e.Response.Close();
+            }
+            catch (Exception) { }
             finally { p.Mre.Set(); }
         }
 
@@ -584,7 +600,13 @@ namespace ImageDownloader
                 rt.Mre = mre;
                 rt.UserAgent = userAgent;
                 myRequest.BeginGetResponse(new AsyncCallback(pageCallback), rt);
-                mre.WaitOne();
+                // A stop, or a server that gives no answer within RequestTimeout, aborts the
+                // request; pageCallback then ends with the error and signals.
+                for (int waited = 0; !mre.WaitOne(StopCheckInterval); waited += StopCheckInterval)
+                {
+                    if (make_stop || waited >= RequestTimeout)
+                        myRequest.Abort();
+                }
             }
         }
 
