@@ -78,6 +78,15 @@ namespace ImageDownloader.Tests
                 phone.Run("tap Settings", "check Confirm", "back", "tap Download", "ok");
                 TestPhone.WaitFor(() => Screen.Message != null && Screen.Message.Text.Contains("late.jpg"));
                 phone.Run("cancel");
+
+                // Stop cuts off a page that never answers, and the stopped scan offers no list.
+                site.Page("/s/slow.html", "<img src=\"late.jpg\">", -1);
+                TestPhone.WaitFor(() => phone.Named<Button>("Download").IsEnabled);
+                phone.Run("tap Download", "ok");
+                TestPhone.WaitFor(() => site.Fetched.Count(p => p == "/s/slow.html") == 3);
+                phone.Run("tap Stop", "ok");
+                TestPhone.WaitFor(() => !HTMLParser.Instance.IsScanning, 5);
+                Assert.Null(Screen.Message);
             }
         }
 
@@ -139,6 +148,13 @@ namespace ImageDownloader.Tests
             Assert.Equal(new[] { "/r/s/index.html", "/r/s/sub/based.html" }, site.Fetched);
 
             Assert.Equal(new[] { site.Root + "r/s/x.png" }, Scan("r/s/x.png", true, true));
+
+            // Pages answered 404 give their connection back, so the crawl keeps to one.
+            site.Requests.Clear();
+            site.Page("/r/m/index.html", "<a href=\"a.html\">a</a><a href=\"b.html\">b</a><a href=\"c.html\">c</a>");
+            Scan("r/m/index.html", true, true);
+            Assert.Equal(4, site.Fetched.Length);
+            Assert.Single(site.Requests.Select(r => r.Port).Distinct());
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace ImageDownloader.Tests
 {
     /// <summary>
     /// A web site on 127.0.0.1 at a free port, serving what the test adds (anything else is 404),
-    /// and recording each request's path and User-Agent.
+    /// and recording each request's path, User-Agent and client port.
     /// </summary>
     public sealed class TestSite : IDisposable
     {
@@ -19,7 +19,7 @@ namespace ImageDownloader.Tests
         private readonly ConcurrentDictionary<string, (string Type, byte[] Body, int Status, int Delay)> files =
             new ConcurrentDictionary<string, (string, byte[], int, int)>();
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
-        public readonly ConcurrentQueue<(string Path, string UserAgent)> Requests = new ConcurrentQueue<(string, string)>();
+        public readonly ConcurrentQueue<(string Path, string UserAgent, int Port)> Requests = new ConcurrentQueue<(string, string, int)>();
         public readonly string Root;
 
         public TestSite()
@@ -68,7 +68,7 @@ namespace ImageDownloader.Tests
         private async Task Answer(HttpListenerContext context)
         {
             string path = context.Request.Url.AbsolutePath;
-            Requests.Enqueue((path, context.Request.UserAgent));
+            Requests.Enqueue((path, context.Request.UserAgent, context.Request.RemoteEndPoint.Port));
             try
             {
                 if (!files.TryGetValue(path, out var file))
