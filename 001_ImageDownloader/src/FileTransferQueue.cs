@@ -636,8 +636,8 @@ namespace ImageDownloader
                             // Decoding and saving are slow, so they run off the event thread.
                             ThreadPool.QueueUserWorkItem(new WaitCallback(MoveFileToMediaLibraryThread), args);
                         }
-                        // Remove the transfer request, and dispose it. The pending lock is taken first,
-                        // in the order that Initialize and Clear use.
+                        // Remove the transfer request, and dispose it. The pending lock is taken
+                        // first, in the order that Initialize and Clear use.
                         lock (pendingTransferRequestsLock)
                         lock (activeTransfersLock)
                         {
