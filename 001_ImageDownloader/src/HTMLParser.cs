@@ -228,8 +228,7 @@ namespace ImageDownloader
             {
                 if (!make_stop)
                 {
-                    HttpWebRequest myRequest = p.WebRequest;
-                    using (HttpWebResponse response = (HttpWebResponse)myRequest.EndGetResponse(callbackResult))
+                    using (HttpWebResponse response = (HttpWebResponse)p.WebRequest.EndGetResponse(callbackResult))
                     {
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -255,16 +254,15 @@ namespace ImageDownloader
                                         (response.ContentType.StartsWith("image/gif") && p.AddGif) || (response.ContentType.StartsWith("image/bmp") && p.AddBmp) ||
                                         (response.ContentType.StartsWith("image/x-windows-bmp") && p.AddBmp))
                                 {
-                                    Uri u = response.ResponseUri;
-                                    string newURL = u.AbsoluteUri;
+                                    string newURL = response.ResponseUri.AbsoluteUri;
                                     
-                                    var indexOfTwo = newURL.IndexOf('?');
-                                    if (indexOfTwo > -1)
-                                        newURL = newURL.Substring(0, indexOfTwo);
+                                    var indexOfQuery = newURL.IndexOf('?');
+                                    if (indexOfQuery > -1)
+                                        newURL = newURL.Substring(0, indexOfQuery);
 
-                                    var indexOfOne = newURL.IndexOf('#');
-                                    if (indexOfOne >= 0)
-                                        newURL = newURL.Substring(0, indexOfOne);
+                                    var indexOfFragment = newURL.IndexOf('#');
+                                    if (indexOfFragment >= 0)
+                                        newURL = newURL.Substring(0, indexOfFragment);
 
                                     if (p.AddHREFedImages)
                                     {
@@ -310,13 +308,13 @@ namespace ImageDownloader
             try
             {
                 string ext = Path.GetExtension(strUrlNew).ToLower();
-                var indexOfTwo = ext.IndexOf('?');
-                if (indexOfTwo >= 0)
-                    ext = ext.Substring(0, indexOfTwo);
+                var indexOfQuery = ext.IndexOf('?');
+                if (indexOfQuery >= 0)
+                    ext = ext.Substring(0, indexOfQuery);
 
-                var indexOfOne = ext.IndexOf('#');
-                if (indexOfOne >= 0)
-                    ext = ext.Substring(0, indexOfOne);
+                var indexOfFragment = ext.IndexOf('#');
+                if (indexOfFragment >= 0)
+                    ext = ext.Substring(0, indexOfFragment);
 
                 if ((ext == ".jpeg") || (ext == ".jpg"))
                 {
