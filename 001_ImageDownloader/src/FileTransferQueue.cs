@@ -42,7 +42,7 @@ namespace ImageDownloader
 
         /// <summary>
         /// Set only at the end of Initialize; before that, EnqueueUrl refuses work and
-        /// IntializePending still accepts restored items.
+        /// InitializePending still accepts restored items.
         /// </summary>
         private volatile bool initialized = false;
         /// <summary>
@@ -70,8 +70,8 @@ namespace ImageDownloader
         private object activeTransfersLock = new object();
         private Queue<Uri> pendingTransferRequests = new Queue<Uri>(AverageQueueSize);
         public ViewModelDictionary viewModel = new ViewModelDictionary ();
-        private volatile int MinWidth = 300;
-        private volatile int MinHeight = 300;
+        private volatile int MinWidth = SettingsData.DefaultWidth;
+        private volatile int MinHeight = SettingsData.DefaultHeight;
         private volatile bool AddJpeg = true;
         private volatile bool AddGif = true;
         private volatile bool AddPng = true;
@@ -81,8 +81,6 @@ namespace ImageDownloader
         private volatile int MaximumRequests = 3;
         private object viewModelLock = new object();
         object fileSystemLock = new object();
-
-        private static Action s;
 
         private void EmptyUpdateCount(int count)
         {
@@ -183,9 +181,9 @@ namespace ImageDownloader
                         {
                             updatePending(uri);
                         }
-                        PendingUpdateDelegate((pendingTransferRequests.Count));
+                        PendingUpdateDelegate(pendingTransferRequests.Count);
                     }
-                    // Pending URLs restored by IntializePending start here, up to MaximumRequests.
+                    // Pending URLs restored by InitializePending start here, up to MaximumRequests.
                     PossiblyStartPendingTransfers();
                     // we now have valid state
                     initialized = true;
@@ -242,13 +240,12 @@ namespace ImageDownloader
 
             if (viewModel.TryGetValue(uri.OriginalString, out model))
             {
-                string status = transfer.TransferStatus.ToString();
-                model.Status = status;
+                model.Status = transfer.TransferStatus.ToString();
                 // Two-digit percent, for example 512 of 2048 bytes gives "25%". A zero or unknown
                 // total shows "0%" instead of dividing by zero.
                 model.Percentage = 
                     transfer.TotalBytesToReceive > 0 ?
-                    string.Format("{0:00}%", ((float)transfer.BytesReceived / (float)transfer.TotalBytesToReceive) * 100) : "0%";
+                    string.Format("{0:00}%", ((float)transfer.BytesReceived / transfer.TotalBytesToReceive) * 100) : "0%";
                 viewModel[uri.OriginalString] = model;
             }
             else
@@ -257,12 +254,11 @@ namespace ImageDownloader
                 // it is not recreated.
                 if (!initialized)
                 {
-                    string status = transfer.TransferStatus.ToString();
                     model = new ItemViewModel()
                     {
                         Percentage = (transfer.TotalBytesToReceive > 0) ?
-                            string.Format("{0:00}%", ((float)transfer.BytesReceived / (float)transfer.TotalBytesToReceive) * 100) : "0%",
-                        Status = status,
+                            string.Format("{0:00}%", ((float)transfer.BytesReceived / transfer.TotalBytesToReceive) * 100) : "0%",
+                        Status = transfer.TransferStatus.ToString(),
                         Url = uri.OriginalString
                     };
                     viewModel.Add(uri.OriginalString, model);
@@ -354,7 +350,7 @@ namespace ImageDownloader
                     {
                         lock (viewModelLock)
                         {
-                            removeItemFormModel(uri);
+                            removeItemFromModel(uri);
                         }
                     });
                 }
@@ -367,7 +363,7 @@ namespace ImageDownloader
                     {
                         lock (viewModelLock)
                         {
-                            removeItemFormModel(uri);
+                            removeItemFromModel(uri);
                         }
                     });
             }
@@ -401,13 +397,13 @@ namespace ImageDownloader
                     {
                         IsoStore.CreateDirectory("/shared/transfers");
                     }
-                    int i2 = 0;
+                    int copyNumber = 0;
                     // A numbered suffix avoids overwriting earlier files, so "b.jpg" becomes "b
                     // (1).jpg", then "b (2).jpg". The lock keeps two starts from choosing the same
                     // name.
                     while (IsoStore.FileExists("shared/transfers/" + filename))
                     {
-                        filename = nameFull + (string.Format(" ({0})", ++i2)) + ext;
+                        filename = nameFull + string.Format(" ({0})", ++copyNumber) + ext;
                     }
                 }
                 transfer = new BackgroundTransferRequest(uri);
@@ -496,7 +492,6 @@ namespace ImageDownloader
                                 {
                                     file.Seek(0, SeekOrigin.Begin);
                                     JpegDecoder dec = new JpegDecoder();
-                                    file.Seek(0, SeekOrigin.Begin);
                                     ExtendedImage img = new ExtendedImage();
                                     dec.Decode(img, file);
                                     width = img.PixelWidth;
@@ -537,16 +532,13 @@ namespace ImageDownloader
                                                         }
                                                         break;
                                                     case HTMLParser.ImageType.Gif:
-                                                        var gifdecoder = new ImageTools.IO.Gif.GifDecoder();
-                                                        DecodeAndSaveImage(name, file, lib, gifdecoder);
+                                                        DecodeAndSaveImage(name, file, lib, new ImageTools.IO.Gif.GifDecoder());
                                                         break;
                                                     case HTMLParser.ImageType.Png:
-                                                        var pngdecoder = new ImageTools.IO.Png.PngDecoder();
-                                                        DecodeAndSaveImage(name, file, lib, pngdecoder); 
+                                                        DecodeAndSaveImage(name, file, lib, new ImageTools.IO.Png.PngDecoder());
                                                         break;
                                                     case HTMLParser.ImageType.Bmp:
-                                                        var bmpdecoder = new ImageTools.IO.Bmp.BmpDecoder();
-                                                        DecodeAndSaveImage(name, file, lib, bmpdecoder); 
+                                                        DecodeAndSaveImage(name, file, lib, new ImageTools.IO.Bmp.BmpDecoder());
                                                         break;
                                                 }
                                             }
@@ -654,7 +646,7 @@ namespace ImageDownloader
 
                                 lock (viewModelLock)
                                 {
-                                    removeItemFormModel(uri);
+                                    removeItemFromModel(uri);
                                 }
                                 PossiblyStartPendingTransfers();
                             }
@@ -677,7 +669,7 @@ namespace ImageDownloader
             }
         }
 
-        private void removeItemFormModel(Uri uri)
+        private void removeItemFromModel(Uri uri)
         {
             viewModel.Remove(uri.OriginalString);
         }
@@ -792,7 +784,7 @@ namespace ImageDownloader
             // A settings update is the only call here that resumes the queue after Clear.
             this.stopped = false;
         }
-        public void IntializePending(List<string> list)
+        public void InitializePending(List<string> list)
         {
             lock (pendingTransferRequestsLock)
             {
@@ -823,9 +815,8 @@ namespace ImageDownloader
                 // skipped and the stored list is kept.
                 if (initialized)
                 {
-                    Queue<Uri> requests = pendingTransferRequests;
-                    List<string> result = new List<string>(requests.Count);
-                    foreach (Uri r in requests)
+                    List<string> result = new List<string>(pendingTransferRequests.Count);
+                    foreach (Uri r in pendingTransferRequests)
                     {
                         result.Add(r.OriginalString);
                     }

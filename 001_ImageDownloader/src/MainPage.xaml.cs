@@ -198,7 +198,7 @@ namespace ImageDownloader
             }
             // Pending requests are restored before the parameters are applied, so they run under
             // the current settings.
-            FileTransferQueue.Instance.IntializePending(ApplicationRuntime.Instance.Data.PendingTransferRequests);
+            FileTransferQueue.Instance.InitializePending(ApplicationRuntime.Instance.Data.PendingTransferRequests);
             int minwidth, minheight, maximumRequests;
             bool addJpeg;
             bool addGif;
