@@ -21,16 +21,16 @@ namespace ImageDownloader
    {
         bool _isNewPageInstance;
         MarketplaceReviewTask review;
-        EmailComposeTask ect;
+        EmailComposeTask emailComposeTask;
         MarketplaceDetailTask marketPlaceDetailTask;
         AdControl adControl; // DYNAMIC ADD / REMOVE
         // Constructor
         public MainPage()
         {
             InitializeComponent();
-            ect = new EmailComposeTask();
-            ect.To = "zalrevio@ixtabex.example";
-            ect.Subject = App.VersionString;
+            emailComposeTask = new EmailComposeTask();
+            emailComposeTask.To = "zalrevio@ixtabex.example";
+            emailComposeTask.Subject = App.VersionString;
 
             review = new MarketplaceReviewTask();
             marketPlaceDetailTask = new MarketplaceDetailTask();
@@ -139,7 +139,7 @@ namespace ImageDownloader
         /// Thread-start style signature so it can be queued; called only on a fresh page instance
         /// from OnNavigatedTo.
         /// </summary>
-        void Start(object unsed)
+        void Start(object unused)
         {
             // Settings and runtime state must be loaded before SetRuntimeData reads them.
             ApplicationSettings.Instance.ReadFromMemoryOrDisk();
@@ -347,8 +347,8 @@ namespace ImageDownloader
             addBmp = ApplicationSettings.Instance.Settings.Bmp;
             allowCellular = ApplicationSettings.Instance.Settings.AllowCellular;
             allowBattery = ApplicationSettings.Instance.Settings.AllowBattery;
-            // SaveTo 1 means camera roll; every other value saves to saved pictures.
-            saveToCameraRoll = ApplicationSettings.Instance.Settings.SaveTo == 1 ? true : false;
+            // Every SaveTo value other than camera roll saves to saved pictures.
+            saveToCameraRoll = ApplicationSettings.Instance.Settings.SaveTo == (int)SettingsData.SaveTargets.EnumCameraRoll;
             // Concurrency setting is zero-based; a setting of 2 allows 3 simultaneous requests.
             maximumRequests = ApplicationSettings.Instance.Settings.Concurrency + 1;
         }
@@ -377,18 +377,18 @@ namespace ImageDownloader
                 // Depth is zero-based: 0 scans the page only, 1 adds linked pages, and 2 gives a
                 // max depth of 3, shown as "3 LEVELS DEEP".
                 int maxDepth = ApplicationSettings.Instance.Settings.Depth + 1;
-                string which = string.Empty;
+                string scanDepth = string.Empty;
                 if (ApplicationSettings.Instance.Settings.Depth == 0)
                 {
-                    which = "PAGE ONLY";
+                    scanDepth = "PAGE ONLY";
                 }
                 else if (ApplicationSettings.Instance.Settings.Depth == 1)
                 {
-                    which = "PAGE AND LINKS";
+                    scanDepth = "PAGE AND LINKS";
                 }
                 else
                 {
-                    which = string.Format("{0} LEVELS DEEP", ApplicationSettings.Instance.Settings.Depth + 1);
+                    scanDepth = string.Format("{0} LEVELS DEEP", ApplicationSettings.Instance.Settings.Depth + 1);
                 }
                 string url = URL.Text;
                 // Images of unknown format are always passed to the scan.
@@ -414,29 +414,29 @@ namespace ImageDownloader
                 }
                 bool checkStartForImages = true;
                 bool checkStartForURLs = true;
-                string rufs = string.Empty;
+                string baseUrlCheck = string.Empty;
                 // Root values outside 0..3 keep both checks on with an empty description.
                 switch (ApplicationSettings.Instance.Settings.Root) 
                 {
                     case 0:
                         checkStartForImages = false;
                         checkStartForURLs = true;
-                        rufs = "FOR PAGES ONLY";
+                        baseUrlCheck = "FOR PAGES ONLY";
                         break;
                     case 1:
                         checkStartForImages = true;
                         checkStartForURLs = false;
-                        rufs = "FOR IMAGES ONLY";
+                        baseUrlCheck = "FOR IMAGES ONLY";
                         break;
                     case 2:
                         checkStartForImages = true;
                         checkStartForURLs = true;
-                        rufs = "FOR IMAGES AND PAGES";
+                        baseUrlCheck = "FOR IMAGES AND PAGES";
                         break;
                     case 3:
                         checkStartForImages = false;
                         checkStartForURLs = false;
-                        rufs = "DO NOT CHECK";
+                        baseUrlCheck = "DO NOT CHECK";
                         break;
                 }
                 List<string> Formats = new List<string>(); 
@@ -456,7 +456,7 @@ namespace ImageDownloader
                 if (addHREFed) { Types.Add("LINKED"); }
                 string UserAgent = GetUserAgent(ApplicationSettings.Instance.Settings.UserAgent);
 
-                string message = string.Format("URL: '{0}'\r\nScan: {1}.\r\nFormats: {2}.\r\nTypes: {3}.\r\nMinimum image size: {4}*{5}.\r\nBase URL check: {6}.\r\nAllow cellular: {7}.\r\nAllow battery: {8}.\r\nSave to: {9}.\r\nConcurrent downloads: {10}.\r\nConfirm before start: {11}.\r\nUser-Agent: {12}.\r\n\r\nTouch OK to start background scan process. If you need to change these settings select CANCEL and use the 'Settings' button at the right bottom corner of the 'Downloads' page.", url, which, string.Join(", ", Formats.ToArray()), string.Join(", ", Types.ToArray()), minwidth, minheight, rufs, allowCellular ? "YES" : "NO", allowBattery ? "YES" : "NO", saveToCameraRoll ? "CAMERA ROLL" : "SAVED PICTURES", maximumRequests, addLater ? "YES" : "NO", UserAgent.Length > 0 ? UserAgent : "N/A");
+                string message = string.Format("URL: '{0}'\r\nScan: {1}.\r\nFormats: {2}.\r\nTypes: {3}.\r\nMinimum image size: {4}*{5}.\r\nBase URL check: {6}.\r\nAllow cellular: {7}.\r\nAllow battery: {8}.\r\nSave to: {9}.\r\nConcurrent downloads: {10}.\r\nConfirm before start: {11}.\r\nUser-Agent: {12}.\r\n\r\nTouch OK to start background scan process. If you need to change these settings select CANCEL and use the 'Settings' button at the right bottom corner of the 'Downloads' page.", url, scanDepth, string.Join(", ", Formats.ToArray()), string.Join(", ", Types.ToArray()), minwidth, minheight, baseUrlCheck, allowCellular ? "YES" : "NO", allowBattery ? "YES" : "NO", saveToCameraRoll ? "CAMERA ROLL" : "SAVED PICTURES", maximumRequests, addLater ? "YES" : "NO", UserAgent.Length > 0 ? UserAgent : "N/A");
                 if (MessageBox.Show(message, "Scan and download images", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                 {
                     // Buttons stay disabled while the scan thread runs; UrlGenerationThread
@@ -636,7 +636,7 @@ namespace ImageDownloader
         {
             try
             {
-                ect.Show();
+                emailComposeTask.Show();
             }
             catch (System.Exception) { }
         }

@@ -183,7 +183,7 @@ namespace ImageDownloaderSettings
             backgroundDialog = new Phone.Controls.PickerBoxDialog();
             backgroundDialog.Title = "Background";
             backgroundDialog.Style = Resources["Custom"] as Style;
-            backgroundDialog.ItemSource = (IList<ColorItem>)backgroundViewModel.Items;
+            backgroundDialog.ItemSource = backgroundViewModel.Items;
 
             //Set up event handlers to handle the user selection
             backgroundDialog.Loaded += new RoutedEventHandler(backgroundDialog_Loaded);
